@@ -44,7 +44,7 @@ internal class Instalador : Form
             {
                 if (!File.Exists(l)) continue;
                 // WScript.Shell is late-bound through dynamic, so no interop assembly is needed.
-                dynamic s = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+                dynamic s = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
                 string dest = s.CreateShortcut(l).TargetPath;
                 if (!string.IsNullOrEmpty(dest) && File.Exists(dest)) return Path.GetDirectoryName(dest);
             }
@@ -329,8 +329,7 @@ internal class Instalador : Form
 
     static void Acceso(string lnk, string destino, string carpeta)
     {
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic s = Activator.CreateInstance(t);
+        dynamic s = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic ac = s.CreateShortcut(lnk);
         ac.TargetPath = destino; ac.WorkingDirectory = carpeta;
         // ",0" takes the first icon embedded in the executable.

@@ -106,4 +106,19 @@ public class InstaladorTests
         Assert.Single(Directory.GetFiles(Path.Combine(d, "codigo"), "LEEME (version anterior *).txt"));
         Assert.Equal(original, File.ReadAllText(leeme));
     }
+
+    [Fact]
+    public void AccesoEnElEscritorioYActualizacion()
+    {
+        string d = Temporal(), escritorio = Temporal();
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", escritorio);
+        using (Form f = Asistente(d, true)) Assert.True((bool)Campo(f, "instalado"));
+        string destino = File.ReadAllLines(Path.Combine(escritorio, "Fuente Musical DMX.lnk"))[0];
+        Assert.Equal(Path.Combine(d, "Fuente Musical DMX.exe"), destino);
+        using (var f = (Form)Activator.CreateInstance(T, true))
+        {
+            Assert.True((bool)Campo(f, "yaInstalada"));
+            Assert.Equal(d, ((TextBox)Campo(f, "carpeta")).Text);
+        }
+    }
 }
