@@ -21,9 +21,9 @@ public class InstaladorTests
         foreach (string f in new[] { "Fuente Musical DMX.exe", "LEEME.txt", "shows/ejemplo.txt" })
             Assert.True(File.Exists(Path.Combine(d, f)), f);
     }
-    static void Ejecutar(params string[] args)
+    static void Ejecutar(string opcion, string ruta)
     {
-        var p = Process.Start(new ProcessStartInfo("mono", "\"" + T.Assembly.Location + "\" " + args[0] + " \"" + args[1] + "\"") { UseShellExecute = false });
+        var p = Process.Start(new ProcessStartInfo("mono", "\"" + T.Assembly.Location + "\" " + opcion + " \"" + ruta + "\"") { UseShellExecute = false });
         Assert.True(p.WaitForExit(60000));
         Assert.Equal(0, p.ExitCode);
     }
