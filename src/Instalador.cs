@@ -131,6 +131,8 @@ internal class Instalador : Form
         bSiguiente = Boton("Siguiente >", 400); bSiguiente.BackColor = AZUL;
         bAtras = Boton("< Atrás", 290);
         bCancelar.Click += (s, e) => Close();
+        // Mientras instala no se cierra: el hilo aún escribe y avisa a la ventana.
+        FormClosing += (s, e) => e.Cancel = paso == 2;
         // Atrás is only visible on step 1, so this always goes back to step 0.
         bAtras.Click += (s, e) => { paso--; Mostrar(); };
         bSiguiente.Click += (s, e) => Siguiente();
@@ -293,7 +295,7 @@ internal class Instalador : Form
             // The trailing separator makes the prefix test below match whole folder names only, so
             // a sibling such as "Fuente Musical DMX2" does not pass as being inside "Fuente
             // Musical DMX".
-            string baseFull = Path.GetFullPath(destino) + Path.DirectorySeparatorChar;
+            string baseFull = Path.GetFullPath(destino).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (ZipArchiveEntry e in z.Entries)
             {
                 // Every entry is counted, including ones skipped below, so the file number shown

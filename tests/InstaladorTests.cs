@@ -37,6 +37,9 @@ public class InstaladorTests
         ((CheckBox)Campo(f, "chkMenu")).Checked = false;
         MethodInfo siguiente = T.GetMethod("Siguiente", P);
         siguiente.Invoke(f, null); siguiente.Invoke(f, null);
+        // Cerrar con la X de la ventana mientras instala no la cierra.
+        f.Close();
+        Assert.False(f.IsDisposed);
         for (DateTime fin = DateTime.Now.AddSeconds(60); (int)Campo(f, "paso") != 3 && DateTime.Now < fin; Thread.Sleep(10))
             Application.DoEvents();
         Assert.Equal(3, (int)Campo(f, "paso"));
@@ -49,6 +52,10 @@ public class InstaladorTests
         string d = Temporal();
         Ejecutar("/prueba", d);
         Paquete(d);
+        // Con separador al final la carpeta recibe el paquete igual.
+        string otra = Temporal();
+        Extraer(otra + Path.DirectorySeparatorChar);
+        Paquete(otra);
     }
 
     [Fact]
