@@ -287,8 +287,7 @@ internal class Instalador : Form
     static void Extraer(string destino, Action<int, int, string> progreso)
     {
         Directory.CreateDirectory(destino);
-        Assembly a = Assembly.GetExecutingAssembly();
-        using (Stream s = a.GetManifestResourceStream("paquete.zip"))
+        using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("paquete.zip"))
         using (ZipArchive z = new ZipArchive(s, ZipArchiveMode.Read))
         {
             int total = z.Entries.Count, hechos = 0;
