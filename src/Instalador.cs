@@ -110,7 +110,7 @@ internal class Instalador : Form
         {
             Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
             int[] h = { 26, 40, 54, 40, 26 };
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < h.Length; i++)
             {
                 using (var b = new SolidBrush(i % 2 == 1 ? Color.FromArgb(255, 79, 163) : CELESTE))
                 {
